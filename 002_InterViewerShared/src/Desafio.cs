@@ -1,0 +1,3 @@
+namespace InterViewer.Shared;
+
+public sealed record Desafio(string Valor) : Mensaje;
