@@ -39,14 +39,14 @@ public static class PortapapelesIpc
 		{
 			using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(archivo));
 			JsonElement root = doc.RootElement;
-			switch (root.GetProperty("accion").GetString())
+			switch (root.GetProperty("tipo").GetString())
 			{
 				case "archivos":
 					var lista = new List<string>();
 					lista.AddRange(root.GetProperty("rutas").EnumerateArray().Select(x => x.GetString() ?? ""));
 					return Portapapeles.EscribirArchivos(lista) ? 0 : 1;
 				case "imagen":
-					return Portapapeles.EscribirImagen(File.ReadAllBytes(root.GetProperty("pngArchivo").GetString()!)) ? 0 : 1;
+					return Portapapeles.EscribirImagen(File.ReadAllBytes(root.GetProperty("png").GetString()!)) ? 0 : 1;
 				case "texto":
 					string s = root.GetProperty("texto").GetString() ?? "";
 					return Texto(s) ? 0 : 1;
