@@ -17,6 +17,7 @@ internal static class Programa
             case ["--pp-escribir", var archivo]: return PortapapelesIpc.Escribir(archivo);
             case ["--soporte"]: return VentanaSoporte.Mostrar();
             case ["--terminos"]: return AvisoTerminos.Mostrar();
+            case ["--sesion", var tuberia]: return SesionAuxiliar.Ejecutar(tuberia, bitacora);
             default:
                 bitacora.Escribir("Auxiliar: modo no reconocido: " + string.Join(' ', args));
                 return 2;

@@ -8,12 +8,17 @@ public static class CuadroSesion
     /// <summary>Índice de pantalla que indica que no hay pantalla extra.</summary>
     public const byte SinPantallaExtra = 255;
 
+    public const byte TipoEscala              = 8;  // [t][nivel]
+    public const byte TipoCrearCarpeta        = 27; // [t][JSON {padre, nombre}]
+    public const byte TipoTrozoArchivo        = 28; // [t][id 16][datos]
     public const byte TipoActivarTandas       = 54;
     public const byte TipoConfirmarTanda      = 55;
     public const byte TipoFinTanda            = 56; // [t][tanda u16]
     public const byte TipoActivarVideo        = 57;
     public const byte TipoVideo               = 58; // [t][clave u8][ancho u16][alto u16][H.264...]
     public const byte TipoCapturaCompatible   = 59;
+    public const byte TipoChat                = 60; // [t][clase: 0 texto, 1 imagen, 2 nota de voz][datos]
+    public const byte TipoAudio               = 61; // [t][1|0] pedido; [t][PCM 16 bits mono 16 kHz] trama de 20 ms
 
     public static byte[] FinTanda(ushort tanda) => [TipoFinTanda, (byte)(tanda >> 8), (byte)tanda];
 
