@@ -93,33 +93,9 @@ internal sealed class FuenteWgc : IFuente
                 Marshal.ThrowExceptionForHR(Marshal.QueryInterface(superficie, in iid, out var punteroAcceso));
                 using var acceso = new IDirect3DDxgiInterfaceAccess(punteroAcceso);
                 using var tex = acceso.GetInterface<ID3D11Texture2D>();
-                var desc = tex.Description;
-                _ancho = (int)desc.Width; _alto = (int)desc.Height;
-                if (_staging is null || _staging.Description.Width != desc.Width
-                    || _staging.Description.Height != desc.Height)
-                {
-                    _staging?.Dispose();
-                    _staging = _device!.CreateTexture2D(new Texture2DDescription
-                    {
-                        Width = desc.Width, Height = desc.Height, MipLevels = 1, ArraySize = 1,
-                        Format = desc.Format, SampleDescription = new SampleDescription(1, 0),
-                        Usage = ResourceUsage.Staging, BindFlags = BindFlags.None,
-                        CPUAccessFlags = CpuAccessFlags.Read, MiscFlags = ResourceOptionFlags.None,
-                    });
-                }
-                _ctx!.CopyResource(_staging!, tex);
-                _ctx.Map(_staging!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None, out var mapeo).CheckError();
-                try
-                {
-                    stride = _ancho * 4;
-                    var buf = new byte[stride * _alto];
-                    for (var y = 0; y < _alto; y++)
-                        Marshal.Copy(mapeo.DataPointer + (nint)(y * (long)mapeo.RowPitch), buf, y * stride, stride);
-                    _ultimo = buf;
-                    bgra = buf; ancho = _ancho; alto = _alto;
-                    return true;
-                }
-                finally { _ctx.Unmap(_staging!, 0); }
+                _ultimo = bgra = FuenteDxgi.LeerTextura(_device!, _ctx!, ref _staging, tex, out _ancho, out _alto);
+                ancho = _ancho; alto = _alto; stride = _ancho * 4;
+                return true;
             }
             finally { Marshal.Release(superficie); }
         }
