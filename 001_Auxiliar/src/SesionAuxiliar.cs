@@ -143,7 +143,7 @@ internal sealed class SesionAuxiliar : IDisposable
             _bitacora.Escribir(tecnico.Reconexion ? "Sesión: reconexión, clave nueva." : "Sesión: clave acordada.");
             if (primera) Arrancar();
         }
-        catch (Exception ex) when (ex is JsonException or FormatException or CryptographicException or NotSupportedException)
+        catch (Exception ex) when (ex is JsonException or FormatException or CryptographicException or NotSupportedException or ArgumentException)
         {
             _bitacora.Escribir("Sesión: mensaje de texto descartado: " + ex.Message);
         }
