@@ -81,24 +81,18 @@ public sealed class IMFMediaBuffer(MF.IMFMediaBuffer nativo) : ComEnvoltorio(nat
 
 public struct OutputStreamInfo
 {
-    public int Flags;
     public int Size;
-    public int Alignment;
 }
 
 public struct OutputDataBuffer
 {
     public int StreamID;
     public IMFSample? Sample;
-    public int Status;
 }
 
 public enum TMessageType
 {
-    CommandFlush = 0,
-    CommandDrain = 1,
     NotifyBeginStreaming = 0x10000000,
-    NotifyEndStreaming = 0x10000001,
     NotifyEndOfStream = 0x10000002,
     NotifyStartOfStream = 0x10000003,
 }
@@ -122,7 +116,7 @@ public sealed class IMFTransform : ComEnvoltorio
     public OutputStreamInfo GetOutputStreamInfo(int streamId)
     {
         Mft.GetOutputStreamInfo(streamId, out var info);
-        return new OutputStreamInfo { Flags = (int)info.dwFlags, Size = info.cbSize, Alignment = info.cbAlignment };
+        return new OutputStreamInfo { Size = info.cbSize };
     }
 
     public void ProcessInput(int streamId, IMFSample sample, int flags) => Mft.ProcessInput(streamId, sample.Muestra, flags);
@@ -131,7 +125,6 @@ public sealed class IMFTransform : ComEnvoltorio
     {
         var buffers = new[] { new MF.MFT_OUTPUT_DATA_BUFFER { dwStreamID = buffer.StreamID, pSample = buffer.Sample?.Muestra! } };
         var hr = Mft.ProcessOutput((MF._MFT_PROCESS_OUTPUT_FLAGS)flags, count, buffers, out var s);
-        buffer.Status = (int)buffers[0].dwStatus;
         status = (int)s;
         return new Result(hr);
     }
