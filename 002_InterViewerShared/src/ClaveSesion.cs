@@ -5,12 +5,13 @@ namespace InterViewer.Shared;
 
 /// <summary>Cifrado AES-GCM del canal de sesión con claves derivadas por HKDF de un
 /// secreto compartido. Clave y prefijo de nonce distintos por sentido: el nonce va
-/// [prefijo 4 bytes][contador u64], así no se repite ningún par (clave, nonce).</summary>
+/// [prefijo 4 bytes][contador u64], así no se repite ningún par (clave, nonce). Al recibir solo se
+/// admite un contador mayor que el último abierto: un cuadro repetido o fuera de orden no abre.</summary>
 public sealed class ClaveSesion
 {
     private readonly byte[] _claveEnvio, _claveRecepcion;
     private readonly byte[] _prefijoEnvio, _prefijoRecepcion;
-    private ulong _contadorEnvio;
+    private ulong _contadorEnvio, _contadorRecepcion;
 
     private ClaveSesion(byte[] envio, byte[] recepcion, byte[] prefijoEnvio, byte[] prefijoRecepcion)
     { _claveEnvio = envio; _claveRecepcion = recepcion; _prefijoEnvio = prefijoEnvio; _prefijoRecepcion = prefijoRecepcion; }
@@ -46,12 +47,14 @@ public sealed class ClaveSesion
     {
         if (cuadro.Length < 8 + 16) return null;
         var contador = BinaryPrimitives.ReadUInt64BigEndian(cuadro);
+        if (contador < _contadorRecepcion) return null;
         var nonce = Nonce(_prefijoRecepcion, contador);
         var claro = new byte[cuadro.Length - 24];
         try
         {
             using var aes = new AesGcm(_claveRecepcion, 16);
             aes.Decrypt(nonce, cuadro.Slice(24), cuadro.Slice(8, 16), claro);
+            _contadorRecepcion = contador + 1;
             return claro;
         }
         catch (AuthenticationTagMismatchException) { return null; }

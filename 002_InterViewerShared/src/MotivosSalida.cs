@@ -18,5 +18,5 @@ public static class MotivosSalida
     public const string SinConexion = "sin-conexion";
 
     public static bool Valido(string? m) =>
-        m is Apagado or Actualizando or Detenido;
+        m is Apagado or Actualizando or Detenido or SinConexion;
 }

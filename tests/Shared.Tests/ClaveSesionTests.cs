@@ -16,7 +16,7 @@ public class ClaveSesionTests
     }
 
     [Fact]
-    public void AlteradoCortoDelMismoSentidoOConOtroCanalNoAbre()
+    public void AlteradoCortoDelMismoSentidoConOtroCanalRepetidoOFueraDeOrdenNoAbre()
     {
         var agente = ClaveSesion.Derivar(Secreto, soyAgente: true);
         var tecnico = ClaveSesion.Derivar(Secreto, soyAgente: false);
@@ -30,5 +30,10 @@ public class ClaveSesionTests
         var contadorCambiado = (byte[])cuadro.Clone();
         contadorCambiado[7] ^= 1;
         Assert.Null(agente.Descifrar(contadorCambiado));
+        var primero = tecnico.Cifrar([7]);
+        var segundo = tecnico.Cifrar([8]);
+        Assert.Equal([8], agente.Descifrar(segundo));
+        Assert.Null(agente.Descifrar(primero));
+        Assert.Null(agente.Descifrar(segundo));
     }
 }

@@ -269,8 +269,8 @@ public sealed class Captura : IDisposable {
 
         if (redondo && TodoNegro(actual)) {
             // Una pantalla toda negra no suele ser la imagen de verdad: DXGI cae a GDI y WGC a DXGI/GDI.
-            if (_puedeCaerAGdi) { CaerAGdi("pantalla negra"); return Siguiente(true, esperaMs); }
-            if (_enWgc && !_wgcDescartado) { CaerDeWgcABase("pantalla negra"); return Siguiente(true, esperaMs); }
+            if (_puedeCaerAGdi) { CaerAGdi("pantalla negra"); _calidad = calidadSalvarVidaYAncho; return Siguiente(true, esperaMs); }
+            if (_enWgc && !_wgcDescartado) { CaerDeWgcABase("pantalla negra"); _calidad = calidadSalvarVidaYAncho; return Siguiente(true, esperaMs); }
             _log($"Aviso: la captura ({Fuente}) devolvió una pantalla toda negra ({_ancho}x{_alto}).");
         }
 

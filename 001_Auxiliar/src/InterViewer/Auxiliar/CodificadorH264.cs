@@ -24,14 +24,16 @@ internal sealed class CodificadorH264 : IDisposable
     private readonly IMFTransform _mft;
     private readonly byte[] _nv12;
     private readonly int _tamanoSalida;
+    private readonly long _paso;
     private long _tiempo;
 
     public int Ancho { get; }
     public int Alto { get; }
 
-    private CodificadorH264(IMFTransform mft, int ancho, int alto, int tamanoSalida)
+    private CodificadorH264(IMFTransform mft, int ancho, int alto, int tamanoSalida, int cuadrosPorSegundo)
     {
         _mft = mft;
+        _paso = CienNsPorSegundo / cuadrosPorSegundo;
         Ancho = ancho;
         Alto = alto;
         _nv12 = new byte[ancho * alto * 3 / 2];
@@ -43,6 +45,7 @@ internal sealed class CodificadorH264 : IDisposable
     {
         ancho &= ~1;
         alto &= ~1;
+        IMFTransform? mft = null;
         try
         {
             MediaFactory.MFStartup(true).CheckError();
@@ -53,7 +56,7 @@ internal sealed class CodificadorH264 : IDisposable
                 log("Video: este Windows no tiene el codificador H.264; se usa JPEG.");
                 return null;
             }
-            var mft = new IMFTransform(punteroMft);
+            mft = new IMFTransform(punteroMft);
 
             // Modo de baja latencia.
             mft.Attributes.Set(BajaLatencia, 1u);
@@ -92,11 +95,12 @@ internal sealed class CodificadorH264 : IDisposable
             mft.ProcessMessage(TMessageType.NotifyStartOfStream, 0);
 
             var info = mft.GetOutputStreamInfo(0);
-            return new CodificadorH264(mft, ancho, alto, Math.Max((int)info.Size, ancho * alto));
+            return new CodificadorH264(mft, ancho, alto, Math.Max((int)info.Size, ancho * alto), cuadrosPorSegundo);
         }
         catch (Exception e)
         {
             log($"Video: no se pudo iniciar el codificador ({e.GetType().Name}: {e.Message}); se usa JPEG.");
+            mft?.Dispose();
             return null;
         }
     }
@@ -116,8 +120,8 @@ internal sealed class CodificadorH264 : IDisposable
             entrada.CurrentLength = _nv12.Length;
             muestra.AddBuffer(entrada);
             muestra.SampleTime = _tiempo;
-            muestra.SampleDuration = 666666; // 15 fps
-            _tiempo += 666666;
+            muestra.SampleDuration = _paso;
+            _tiempo += _paso;
 
             _mft.ProcessInput(0, muestra, 0);
         }

@@ -74,17 +74,17 @@ public static class Portapapeles
 		});
 	}
 
-	public static void Escribir(string texto)
+	public static bool Escribir(string texto)
 	{
-		EnSta(() =>
+		return EnSta(() =>
 		{
 			try
 			{
 				if (string.IsNullOrEmpty(texto)) Clipboard.Clear();
 				else Clipboard.SetText(texto);
+				return true;
 			}
-			catch (Exception) { }
-			return true;
+			catch (Exception) { return false; }
 		});
 	}
 

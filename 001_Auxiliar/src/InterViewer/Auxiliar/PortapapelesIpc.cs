@@ -59,7 +59,6 @@ public static class PortapapelesIpc
 
 	private static bool Texto(string t)
 	{
-		Portapapeles.Escribir(t);
-		return true;
+		return Portapapeles.Escribir(t);
 	}
 }

@@ -107,8 +107,7 @@ public static class PortapapelesUsuario
 
     private static bool EscribirDirectoTexto(string texto)
     {
-        Portapapeles.Escribir(texto);
-        return true;
+        return Portapapeles.Escribir(texto);
     }
 
     private static byte[]? B64(JsonElement r, string prop)
