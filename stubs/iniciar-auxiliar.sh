@@ -14,8 +14,8 @@ if [ ! -x "$wine" ] || ! command -v xvfb-run >/dev/null; then
   apt-get update && apt-get install -y --no-install-recommends wine64 xvfb xauth fonts-liberation
 fi
 
-salida=$raiz/001_Auxiliar/bin/win-x64
-dotnet publish "$raiz/001_Auxiliar/Auxiliar.csproj" -c Release -r win-x64 --self-contained -o "$salida" >&2
+salida=$raiz/Auxiliar/bin/win-x64
+dotnet publish "$raiz/Auxiliar/Auxiliar.csproj" -c Release -r win-x64 --self-contained -o "$salida" >&2
 
 en_pantalla() { if [ -n "${DISPLAY:-}" ]; then "$@"; else xvfb-run -a "$@"; fi; }
 
