@@ -13,11 +13,11 @@ public sealed record PedidoEnrolamiento(
     string? ContrasenaSalt = null,
     string? TerminosAceptados = null);
 
-/// <summary>Saliendo (v0.4.11): el propio equipo avisa a Control de que ya no debe existir. Se
+/// <summary>Saliendo: el propio equipo avisa a Control de que ya no debe existir. Se
 /// firma como el resto.</summary>
 public sealed record PedidoDesinstalacion(Guid EquipoId, string Cuando, string Firma);
 
-/// <summary>Primer arranque (v0.4.10): antes de que exista ningún equipo con esta clave. Quien llega aquí
+/// <summary>Primer arranque: antes de que exista ningún equipo con esta clave. Quien llega aquí
 /// no ha identificado nada todavía; la prueba de que la clave de verdad es suya es un desafío aparte.
 /// Puede traer ya la contraseña del panel: el usuario la aporta en esta misma ventana.</summary>
 public sealed record PedidoRegistroGeneral(

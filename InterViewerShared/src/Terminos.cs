@@ -1,8 +1,8 @@
 namespace InterViewer.Shared;
 
 /// <summary>Términos y condiciones de uso de InterViewer: fuente única que el agente muestra en la primera
-/// ejecución del usuario, que la consola aloja en /agente/terminos y que el instalador acerca al cliente
-/// (ADR-1004). La cadena de la aceptación ("&lt;Version&gt; &lt;fecha-ISO-hora&gt;") prueba que el equipo aceptó
+/// ejecución del usuario, que la consola aloja en /agente/terminos y que el instalador acerca al cliente.
+/// La cadena de la aceptación ("&lt;Version&gt; &lt;fecha-ISO-hora&gt;") prueba que el equipo aceptó
 /// Y CUÁL fue el texto aceptado: si Version sube, los equipos deben reaceptar.</summary>
 public static class Terminos
 {

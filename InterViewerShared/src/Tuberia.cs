@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 
 namespace InterViewer.Shared;
 
-/// <summary>Clase de un mensaje de la tubería entre sesiones (ADR-1006 parte B): Control, Texto (payload en JSON UTF-8)
+/// <summary>Clase de un mensaje de la tubería entre sesiones: Control, Texto (payload en JSON UTF-8)
 /// o Binario (payload crudo).</summary>
 public enum ClaseTuberia : byte { Control = 0, Texto = 1, Binario = 2 }
 
