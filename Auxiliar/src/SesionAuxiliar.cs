@@ -128,7 +128,7 @@ internal sealed class SesionAuxiliar : IDisposable
                 if (_permisos.HasFlag(Permisos.VerPantalla))
                 {
                     _captura = new Captura(_bitacora.Escribir);
-                    pantallas = _captura.Monitores_.Select(p => new Pantalla(p.Indice, p.Area.Width, p.Area.Height, p.Principal)).ToArray();
+                    pantallas = _captura.Monitores.Select(p => new Pantalla(p.Indice, p.Area.Width, p.Area.Height, p.Principal)).ToArray();
                 }
                 // La firma la pone el agente, que tiene la clave del equipo.
                 var clave = new SesionAgenteClave(Convert.ToBase64String(_ecdh.ExportSubjectPublicKeyInfo()), "", pantallas);

@@ -105,15 +105,14 @@ public sealed class Captura : IDisposable {
     private void CaerAGdi(string motivo) {
         if (!_puedeCaerAGdi) return;
         _puedeCaerAGdi = false;
-        var idx = _fuenteIndice;
         try { _fuente.Dispose(); } catch (Exception) { }
         _fuente = new FuenteGdi();
-        if (idx < _fuente.Monitores.Count) { _fuenteIndice = idx; _fuente.Seleccionar(idx); } else _fuenteIndice = 0;
+        if (_fuenteIndice < _fuente.Monitores.Count) _fuente.Seleccionar(_fuenteIndice); else _fuenteIndice = 0;
         _anterior = null;
         Fuente = "GDI (cayó de DXGI: " + motivo + ")";
         _log("Captura: pasó de DXGI a GDI (" + motivo + ").");
     }
-    public IReadOnlyList<Monitor> Monitores_ => _fuente.Monitores;
+    public IReadOnlyList<Monitor> Monitores => _fuente.Monitores;
     public Monitor Actual => _fuente.Monitores[Math.Min(_fuenteIndice, _fuente.Monitores.Count - 1)];
 
     /// <summary>Tira la fuente de captura y crea otra: se hace en cada cambio de escritorio
@@ -243,40 +242,40 @@ public sealed class Captura : IDisposable {
             catch (Exception e) { _log("Escalado falló, se usa resolución completa: " + e.Message); }
         }
         var cuadros = new List<Cuadro>();
-        var redondo = forzarKeyframe || _anterior == null || _anterior.Length != actual.Length;
-        var calidadSalvarVidaYAncho = _calidad;
+        var completo = forzarKeyframe || _anterior == null || _anterior.Length != actual.Length;
+        var calidadGuardada = _calidad;
 
         // Con vídeo, cuando la imagen se queda quieta se manda una vez el cuadro entero a calidad buena de
         // imagen; entre tanto no se manda nada.
-        if (_conVideo && !redondo) {
+        if (_conVideo && !completo) {
             var igual = actual.AsSpan().SequenceEqual(_anterior);
             if (igual) {
                 if (_nitidaEn != null && DateTime.UtcNow >= _nitidaEn) {
                     _nitidaEn = null;
-                    redondo = true;
+                    completo = true;
                     _calidad = Math.Max(_calidad, CalidadImagenNitida);
                 } else return new List<Cuadro>();
             } else {
-                var multVideo = SiguienteVideo(actual);
-                if (multVideo != null) {
-                    if (multVideo.Count > 0) { _anterior = actual; _nitidaEn = DateTime.UtcNow + EsperaImagenNitida; }
-                    return multVideo;
+                var cuadrosVideo = SiguienteVideo(actual);
+                if (cuadrosVideo != null) {
+                    if (cuadrosVideo.Count > 0) { _anterior = actual; _nitidaEn = DateTime.UtcNow + EsperaImagenNitida; }
+                    return cuadrosVideo;
                 }
                 // No se pudo en vídeo este envío: se manda el cuadro entero en JPEG
-                redondo = true;
+                completo = true;
             }
         }
 
-        if (redondo && TodoNegro(actual)) {
+        if (completo && TodoNegro(actual)) {
             // Una pantalla toda negra no suele ser la imagen de verdad: DXGI cae a GDI y WGC a DXGI/GDI.
-            if (_puedeCaerAGdi) { CaerAGdi("pantalla negra"); _calidad = calidadSalvarVidaYAncho; return Siguiente(true, esperaMs); }
-            if (_enWgc && !_wgcDescartado) { CaerDeWgcABase("pantalla negra"); _calidad = calidadSalvarVidaYAncho; return Siguiente(true, esperaMs); }
+            if (_puedeCaerAGdi) { CaerAGdi("pantalla negra"); _calidad = calidadGuardada; return Siguiente(true, esperaMs); }
+            if (_enWgc && !_wgcDescartado) { CaerDeWgcABase("pantalla negra"); _calidad = calidadGuardada; return Siguiente(true, esperaMs); }
             _log($"Aviso: la captura ({Fuente}) devolvió una pantalla toda negra ({_ancho}x{_alto}).");
         }
 
-        if (redondo) {
+        if (completo) {
             cuadros.Add(new Cuadro(true, 0, 0, _ancho, _alto, Jpeg(actual, 0, 0, _ancho, _alto)));
-            _calidad = calidadSalvarVidaYAncho;   // la calidad nítida vale solo para este cuadro
+            _calidad = calidadGuardada;   // la calidad nítida vale solo para este cuadro
         } else {
             var anterior = _anterior;
             var regiones = RegionesCambiadas(_ancho, _alto, Bloque, (x, y, w, h) => BloqueCambio(actual, anterior, x, y, w, h));
