@@ -31,9 +31,9 @@ internal static class ImagenChat
 			ImageCodecInfo? jpg = Array.Find(ImageCodecInfo.GetImageEncoders(), c => c.FormatID == ImageFormat.Jpeg.Guid);
 			if (jpg == null)
 			{
-				using MemoryStream msPng = new MemoryStream();
-				destino.Save(msPng, ImageFormat.Jpeg);
-				return msPng.ToArray();
+				using MemoryStream msJpeg = new MemoryStream();
+				destino.Save(msJpeg, ImageFormat.Jpeg);
+				return msJpeg.ToArray();
 			}
 
 			using EncoderParameters ep = new EncoderParameters(1);
