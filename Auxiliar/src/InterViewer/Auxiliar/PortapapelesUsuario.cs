@@ -54,7 +54,7 @@ public static class PortapapelesUsuario
     /// <summary>Pone texto en el portapapeles del usuario.</summary>
     public static bool Escribir(string texto, Bitacora log)
     {
-        if (EsSystem()) return EscribirComoUsuario(new { tipo = "texto", texto }, null, log);
+        if (EsSystem()) return EscribirComoUsuario(new { tipo = "texto", texto }, log);
         return EscribirDirectoTexto(texto);
     }
 
@@ -62,7 +62,7 @@ public static class PortapapelesUsuario
     /// Ctrl+V en el escritorio recibido).</summary>
     public static bool EscribirArchivos(IReadOnlyList<string> rutas, Bitacora log)
     {
-        if (EsSystem()) return EscribirComoUsuario(new { tipo = "archivos", rutas }, null, log);
+        if (EsSystem()) return EscribirComoUsuario(new { tipo = "archivos", rutas }, log);
         return Portapapeles.EscribirArchivos(rutas);
     }
 
@@ -74,13 +74,13 @@ public static class PortapapelesUsuario
         try
         {
             File.WriteAllBytes(tmp, png);
-            return EscribirComoUsuario(new { tipo = "imagen", png = tmp }, null, log);
+            return EscribirComoUsuario(new { tipo = "imagen", png = tmp }, log);
         }
         catch (Exception ex) { log.Escribir($"Portapapeles: no se pudo preparar la imagen ({ex.Message})."); return false; }
         finally { try { File.Delete(tmp); } catch { } }
     }
 
-    private static bool EscribirComoUsuario(object instruccion, string? _, Bitacora log)
+    private static bool EscribirComoUsuario(object instruccion, Bitacora log)
     {
         var tmp = ArchivoTmp("escribir");
         try
