@@ -392,7 +392,7 @@ internal sealed class SesionAuxiliar : IDisposable
                 if (l.Tipo == Portapapeles.Contenido.Texto) Enviar(CuadroSesion.Portapapeles(l.Texto));
                 else if (l.Tipo == Portapapeles.Contenido.Archivos) Enviar(CuadroSesion.ArchivosCopiados(EnvioArchivo.ArchivosCopiadosJson(l.Rutas)));
                 else if (l.Png is { } png && EnvioArchivo.GuardarImagenCopiada(png) is { } ruta)
-                    Enviar(CuadroSesion.ImagenCopiada(JsonSerializer.Serialize(new { Ruta = ruta, Tamano = (long)png.Length }, Protocolo.Json)));
+                    Enviar(CuadroSesion.ImagenCopiada(JsonSerializer.Serialize(new { Ruta = ruta, Tamano = png.Length }, Protocolo.Json)));
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex) { _bitacora.Escribir("Sesión: no se pudo mandar el portapapeles: " + ex.Message); }

@@ -95,7 +95,7 @@ internal sealed class CodificadorH264 : IDisposable
             mft.ProcessMessage(TMessageType.NotifyStartOfStream, 0);
 
             var info = mft.GetOutputStreamInfo(0);
-            return new CodificadorH264(mft, ancho, alto, Math.Max((int)info.Size, ancho * alto), cuadrosPorSegundo);
+            return new CodificadorH264(mft, ancho, alto, Math.Max(info.Size, ancho * alto), cuadrosPorSegundo);
         }
         catch (Exception e)
         {
