@@ -25,8 +25,8 @@ internal sealed class VentanaChat : Form
     public VentanaChat(string tecnico, Action<string> onTexto,
                        Action<byte[]> onImagen, Action<byte[]> onAudio)
     {
-        var sinSo = (tecnico ?? "").Split('(')[0].Trim();
-        _tecnico = sinSo.Length > 0 ? sinSo : "Técnico";
+        var nombre = (tecnico ?? "").Split('(')[0].Trim();
+        _tecnico = nombre.Length > 0 ? nombre : "Técnico";
         _onTexto = onTexto;
         _onImagen = onImagen;
         _onAudio = onAudio;
